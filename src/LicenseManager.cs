@@ -33,11 +33,12 @@ namespace LoanReconciliationPayoffPro
 
         public static LicenseStatus GetStatus()
         {
-            using var key = Registry.CurrentUser.CreateSubKey(RegistryPath);
+            // The id is read, and the code checked, outside this key's lifetime: Mono's registry
+            // empties the values of an open key once another key on its path is disposed.
             var installationId = GetInstallationId();
+            using var key = Registry.CurrentUser.CreateSubKey(RegistryPath);
 
             var registrationCode = key?.GetValue("RegistrationCode")?.ToString() ?? "";
-            var registered = IsValid(registrationCode);
 
             var uses = 0;
             var rawUses = key?.GetValue("UseCount");
@@ -45,6 +46,8 @@ namespace LoanReconciliationPayoffPro
             // A non-numeric stored count leaves uses at zero.
             if (rawUses is not null)
                 int.TryParse(rawUses.ToString(), out uses);
+
+            var registered = IsValid(registrationCode);
 
             return new LicenseStatus
             {
@@ -181,7 +184,10 @@ namespace LoanReconciliationPayoffPro
 
         private static string MakeInstallationId()
         {
-            var bytes = RandomNumberGenerator.GetBytes(12);
+            var bytes = new byte[12];
+            using (var random = RandomNumberGenerator.Create())
+                random.GetBytes(bytes);
+
             var characters = new char[12];
 
             for (var i = 0; i < bytes.Length; i++)
