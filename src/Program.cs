@@ -5,6 +5,17 @@ using Microsoft.Win32;
 
 namespace LoanReconciliationPayoffPro;
 
+public static class Program
+{
+    [STAThread]
+    public static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm());
+    }
+}
+
 public enum InterestBasis
 {
     Actual365,
