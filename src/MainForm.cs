@@ -110,6 +110,9 @@ public sealed class MainForm : Form
             Loan = data;
             Result = result;
             _rows.DataSource = result.Rows;
+            foreach (DataGridViewColumn column in _rows.Columns)
+                if (column.ValueType == typeof(decimal))
+                    column.DefaultCellStyle.Format = "N2";
             _figures.Text =
                 "Principal " + result.CurrentPrincipal.ToString("C2") +
                 "    Accrued interest " + result.AccruedInterest.ToString("C2") +
