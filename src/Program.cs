@@ -79,6 +79,17 @@ public sealed class ReportPrintService : IDisposable
                 ? "Print Preview - Loan Payoff Statement"
                 : "Print Preview - Loan Reconciliation Report"
         };
+        // Mono's preview dialog, whose toolbar is a ToolBar, gives its print button no action and
+        // leaves its preview controller on the document, so there the click prints here.
+        foreach (var toolBar in dialog.Controls.OfType<ToolBar>())
+            toolBar.ButtonClick += (_, e) =>
+            {
+                if (e.Button.Tag is 0)
+                {
+                    _document.PrintController = new StandardPrintController();
+                    _document.Print();
+                }
+            };
         dialog.ShowDialog(owner);
     }
 
