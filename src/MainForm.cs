@@ -75,6 +75,9 @@ public sealed class MainForm : Form
         AddButton(commands, "Open...", (_, _) => OpenWithDialog());
         AddButton(commands, "Save...", (_, _) => SaveWithDialog());
         AddButton(commands, "Calculate", (_, _) => Calculate());
+        AddButton(commands, "Reconciliation report", (_, _) => ShowReport(LoanReportType.Reconciliation));
+        AddButton(commands, "Payoff statement", (_, _) => ShowReport(LoanReportType.PayoffStatement));
+        AddButton(commands, "Register...", (_, _) => ShowRegister());
 
         // Docking runs from the last control added to the first, so the grid added first takes
         // the room left between the top and bottom bands.
@@ -221,6 +224,29 @@ public sealed class MainForm : Form
         {
             _message.Text = "The loan file could not be saved: " + ex.Message;
         }
+    }
+
+    /// <summary>
+    /// Previews the report for the loan and the result of its last successful calculation.
+    /// </summary>
+    internal void ShowReport(LoanReportType type)
+    {
+        if (Loan is null || Result is null)
+        {
+            _message.Text = "Calculate the loan first.";
+            return;
+        }
+
+        _message.Text = "";
+        using var service = new ReportPrintService(Loan, Result, type);
+        service.ShowPreview(this);
+    }
+
+    private void ShowRegister()
+    {
+        using var dialog = new RegisterForm();
+        dialog.ShowDialog(this);
+        ShowStatus();
     }
 
     private void OpenWithDialog()

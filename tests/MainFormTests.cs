@@ -128,5 +128,77 @@ public class MainFormTests
         Assert.NotNull(form.Result);
     }
 
+    [Fact]
+    public void ReconciliationPreviewsOverSeveralPagesAndAgainTheSame()
+    {
+        using var form = new MainForm();
+        var loan = Loan();
+        loan.PayoffDate = Start.AddDays(90);
+        for (var day = 30; day < 90; day++)
+            loan.Transactions.Add(new() { Date = Start.AddDays(day), Type = LoanTransactionType.Payment, Amount = 10m });
+        form.ShowLoan(loan);
+        form.Calculate();
+
+        var pages = PreviewPages(form, LoanReportType.Reconciliation);
+
+        Assert.True(pages[0] > 1);
+        Assert.Equal(pages[0], pages[1]);
+    }
+
+    [Fact]
+    public void PayoffStatementPreviewsOnOnePageAfterACalculation()
+    {
+        using var form = new MainForm();
+        form.ShowLoan(Loan());
+        form.ShowReport(LoanReportType.PayoffStatement);
+        Assert.Equal("Calculate the loan first.", form.MessageText);
+
+        form.Calculate();
+
+        Assert.Equal(new[] { 1, 1 }, PreviewPages(form, LoanReportType.PayoffStatement));
+    }
+
+    [Fact]
+    public void WrongPasscodeIsRefusedAndTheCopyStaysInEvaluation()
+    {
+        using var dialog = new RegisterForm();
+
+        dialog.Submit("1234-5678-9012");
+
+        Assert.StartsWith("That passcode is not valid", dialog.MessageText);
+        Assert.False(LicenseManager.GetStatus().Registered);
+    }
+
+    /// <summary>
+    /// Opens the window's preview, prints the document it shows twice more through a preview
+    /// controller, and gives each run's page count.
+    /// </summary>
+    private static int[] PreviewPages(MainForm form, LoanReportType type)
+    {
+        var pages = new List<int>();
+        using var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.OfType<PrintPreviewDialog>().FirstOrDefault();
+            if (dialog is null)
+                return;
+
+            timer.Stop();
+            for (var run = 0; run < 2; run++)
+            {
+                var controller = new System.Drawing.Printing.PreviewPrintController();
+                dialog.Document.PrintController = controller;
+                dialog.Document.Print();
+                pages.Add(controller.GetPreviewPageInfo().Length);
+            }
+            dialog.Close();
+        };
+        timer.Start();
+
+        form.ShowReport(type);
+
+        return pages.ToArray();
+    }
+
     private static string JsonSerializerText(LoanFileData data) => System.Text.Json.JsonSerializer.Serialize(data);
 }
