@@ -1,4 +1,3 @@
-using LoanReconciliationPayoffPro;
 using Xunit;
 
 namespace LoanReconciliationPayoffPro.Tests;

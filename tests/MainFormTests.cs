@@ -1,4 +1,3 @@
-using LoanReconciliationPayoffPro;
 using Xunit;
 
 // The tests share one registry, so the evaluation count they record must not race.
