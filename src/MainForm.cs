@@ -8,6 +8,8 @@ namespace LoanReconciliationPayoffPro;
 /// </summary>
 public sealed class MainForm : Form
 {
+    private const string LoanFileFilter = "Loan files (*.json)|*.json|All files (*.*)|*.*";
+
     private static readonly LoanTransactionType[] TransactionTypes =
         (LoanTransactionType[])Enum.GetValues(typeof(LoanTransactionType));
 
@@ -251,14 +253,14 @@ public sealed class MainForm : Form
 
     private void OpenWithDialog()
     {
-        using var dialog = new OpenFileDialog { Filter = "Loan files (*.json)|*.json|All files (*.*)|*.*" };
+        using var dialog = new OpenFileDialog { Filter = LoanFileFilter };
         if (dialog.ShowDialog(this) == DialogResult.OK)
             OpenLoan(dialog.FileName);
     }
 
     private void SaveWithDialog()
     {
-        using var dialog = new SaveFileDialog { Filter = "Loan files (*.json)|*.json|All files (*.*)|*.*", DefaultExt = "json" };
+        using var dialog = new SaveFileDialog { Filter = LoanFileFilter, DefaultExt = "json" };
         if (dialog.ShowDialog(this) == DialogResult.OK)
             SaveLoan(dialog.FileName);
     }
