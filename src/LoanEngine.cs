@@ -92,8 +92,6 @@ namespace LoanReconciliationPayoffPro
                 var appliedFees = 0m;
                 var appliedInterest = 0m;
                 var appliedPrincipal = 0m;
-                var transactionAmount = transaction.Amount;
-                var activity = DescribeTransaction(transaction);
 
                 switch (transaction.Type)
                 {
@@ -162,12 +160,12 @@ namespace LoanReconciliationPayoffPro
                 result.Rows.Add(new LoanCalculationRow
                 {
                     Date = transactionDate,
-                    Activity = activity,
+                    Activity = DescribeTransaction(transaction),
                     Days = days,
                     Rate = interestPeriodRate,
                     OpeningPrincipal = opening,
                     InterestAccruedThisPeriod = RoundMoney(interest),
-                    TransactionAmount = transactionAmount,
+                    TransactionAmount = transaction.Amount,
                     AppliedToFees = RoundMoney(appliedFees),
                     AppliedToInterest = RoundMoney(appliedInterest),
                     AppliedToPrincipal = RoundMoney(appliedPrincipal),
