@@ -38,11 +38,11 @@ public sealed class MainForm : Form
         StartPosition = FormStartPosition.CenterScreen;
 
         _interestBasis.Items.AddRange(Enum.GetValues(typeof(InterestBasis)).Cast<InterestBasis>()
-            .Select(basis => (object)LoanEngine.InterestBasisLabel(basis)).ToArray());
+            .Select(basis => LoanEngine.InterestBasisLabel(basis)).ToArray());
         _interestBasis.SelectedIndex = 0;
 
         var type = new DataGridViewComboBoxColumn { HeaderText = "Type", Width = 170 };
-        type.Items.AddRange(TransactionTypes.Select(t => (object)LoanEngine.TransactionTypeLabel(t)).ToArray());
+        type.Items.AddRange(TransactionTypes.Select(t => LoanEngine.TransactionTypeLabel(t)).ToArray());
         _transactions.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Date", Width = 100 });
         _transactions.Columns.Add(type);
         _transactions.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Amount", Width = 110 });
