@@ -1,7 +1,5 @@
-using System.Text.Json;
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
-using Microsoft.Win32;
 
 namespace LoanReconciliationPayoffPro;
 
@@ -149,16 +147,16 @@ public sealed class ReportPrintService : IDisposable
         g.FillRectangle(fill, summary);
         float leftX = summary.Left + 16;
         float rightX = summary.Left + (summary.Width / 2f) + 10;
-        float yy = summary.Top + 14;
-        DrawPair(g, section, body, gray, dark, "Borrower", _data.BorrowerName, leftX, ref yy, 110f);
-        DrawPair(g, section, body, gray, dark, "Loan #", _data.LoanNumber, leftX, ref yy, 110f);
-        DrawPair(g, section, body, gray, dark, "Lender", _data.LenderName, leftX, ref yy, 110f);
+        float summaryY = summary.Top + 14;
+        DrawPair(g, section, body, gray, dark, "Borrower", _data.BorrowerName, leftX, ref summaryY, 110f);
+        DrawPair(g, section, body, gray, dark, "Loan #", _data.LoanNumber, leftX, ref summaryY, 110f);
+        DrawPair(g, section, body, gray, dark, "Lender", _data.LenderName, leftX, ref summaryY, 110f);
         // The right column restarts at the top of the summary box so that both columns of three
         // pairs (31 units each) fit inside its 126-unit height.
-        yy = summary.Top + 14;
-        DrawPair(g, section, body, gray, dark, "Loan date", _data.LoanDate.ToString("MMMM d, yyyy"), rightX, ref yy, 145f);
-        DrawPair(g, section, body, gray, dark, "Payoff good through", _result.PayoffDate.ToString("MMMM d, yyyy"), rightX, ref yy, 145f);
-        DrawPair(g, section, body, gray, dark, "Interest method", LoanEngine.InterestBasisLabel(_data.InterestBasis), rightX, ref yy, 145f);
+        summaryY = summary.Top + 14;
+        DrawPair(g, section, body, gray, dark, "Loan date", _data.LoanDate.ToString("MMMM d, yyyy"), rightX, ref summaryY, 145f);
+        DrawPair(g, section, body, gray, dark, "Payoff good through", _result.PayoffDate.ToString("MMMM d, yyyy"), rightX, ref summaryY, 145f);
+        DrawPair(g, section, body, gray, dark, "Interest method", LoanEngine.InterestBasisLabel(_data.InterestBasis), rightX, ref summaryY, 145f);
         y = summary.Bottom + 28;
 
         g.DrawString("PAYOFF CALCULATION", section, dark, x, y);
