@@ -284,7 +284,7 @@ public sealed class ReportPrintService : IDisposable
 
         float rowHeight = 25;
         // A row is drawn only if it fits fully above a 24-unit bottom band. With rowHeight 25, a
-        // row starting at bounds.Bottom - 48 still fits, but one starting at bounds.Bottom - 40
+        // row starting at bounds.Bottom - 49 still fits, but one starting at bounds.Bottom - 40
         // moves to the next page.
         while (_rowIndex < _result.Rows.Count && y + rowHeight <= bounds.Bottom - 24)
         {
